@@ -67,6 +67,12 @@ namespace ConfigurableBiomeGeneration.Tests
         {
             foreach (var line in lines) Send(line);
             Send("quit");
+            return Finish();
+        }
+
+        /// <summary>Waits until the host ends by itself and returns everything it printed.</summary>
+        public string Finish()
+        {
             if (!_process.WaitForExit(300000)) throw new TimeoutException("the host did not quit:\n" + Output);
             _process.WaitForExit();
             return Output;
