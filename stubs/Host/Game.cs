@@ -1,11 +1,25 @@
 /*
  * The game's side of the host: the main menu with its world generator, and the host verbs that do
- * what a player does with the game's own screens.
+ * what a player does with the game's own screens. Playing a world runs the game's flows in the
+ * game's order: the world generator, the environment and its water, the alt biomes, the locations,
+ * the minimap and the player; each frame then runs the player's edge check, the wind and the
+ * minimap. The locations and alt biomes are small built-in lists where the game has its assets.
  */
+using System;
+using System.Globalization;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class Game
 {
+    private static World s_world;
+    private static long s_frames;
+
+    private static void Say(string line) => System.Console.Out.WriteLine("[Host] " + line);
+
+    private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
     public static void ShowMainMenu()
     {
         Console.instance = new GameObject("Console").AddComponent<Console>();
@@ -16,10 +30,138 @@ public static class Game
     /// <summary>Runs a host verb; false when the words name none.</summary>
     public static bool Run(string[] words)
     {
+        switch (words[0])
+        {
+            case "new": NewWorld(words[1], words[2], words[3]); return true;
+            case "play":
+                if (s_world != null) { Say("log out first"); return true; }
+                var world = World.LoadWorld(words[1]);
+                if (world == null) Say("no world named '" + words[1] + "'");
+                else Play(world);
+                return true;
+            case "move": Move(Number(words[1]), Number(words[2])); return true;
+            case "look": Look(); return true;
+            case "logout": Logout(); return true;
+        }
         return false;
+    }
+
+    /// <summary>The new-world panel: name, seed, the preset drop-down entry ("vanilla" for its first), then done.</summary>
+    private static void NewWorld(string name, string seed, string preset)
+    {
+        var menu = FejdStartup.instance;
+        menu.OnWorldNew();
+        menu.m_newWorldName.text = name;
+        menu.m_newWorldSeed.text = seed;
+        var dropdown = menu.m_newWorldPanel.transform.Cast<Transform>().Select(t => t.GetComponent<Dropdown>()).FirstOrDefault(d => d != null);
+        if (dropdown != null)
+        {
+            Say("preset drop-down: " + string.Join(" | ", dropdown.options));
+            int pick = preset == "vanilla" ? 0 : dropdown.options.FindIndex(o => o.EndsWith(": " + preset));
+            if (pick < 0) { Say("no drop-down entry for '" + preset + "'"); return; }
+            dropdown.value = pick;
+        }
+        else Say("the new-world panel has no preset drop-down");
+        bool existed = World.HaveWorld(name);
+        menu.OnNewWorldDone();
+        if (!existed && World.HaveWorld(name)) Say("created world '" + name + "' (seed " + seed + ")");
+    }
+
+    private static void Play(World world)
+    {
+        s_world = world;
+        new GameObject("ZNet").AddComponent<ZNet>().Setup(true, world);
+        LoadScene(world);
+    }
+
+    /// <summary>What loading a world does, after the network knows the world.</summary>
+    private static void LoadScene(World world)
+    {
+        WorldGenerator.Initialize(world);
+        var main = new GameObject("_GameMain");
+        var plane = new GameObject("WaterPlane");
+        plane.transform.parent = main.transform;
+        var surface = new GameObject("watersurface");
+        surface.transform.parent = plane.transform;
+        surface.AddComponent<MeshRenderer>().sharedMaterial = WaterMaterial();
+        main.AddComponent<EnvMan>().Awake();
+        for (int i = 0; i < 2; i++)
+        {
+            var volume = new GameObject("WaterVolume" + i).AddComponent<WaterVolume>();
+            volume.m_waterSurface = volume.gameObject.AddComponent<MeshRenderer>();
+            volume.m_waterSurface.sharedMaterial = WaterMaterial();
+            volume.Awake();
+        }
+        if (ZNet.instance.IsServer())
+        {
+            Content.FillAltBiomes();
+            world.m_biomeData = new AltBiomeWorldData();
+            world.m_biomeData.Generate(WorldGenerator.instance);
+            var zones = new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+            zones.Awake();
+            zones.m_locations = Content.Locations();
+            zones.GenerateLocationsTimeSliced();
+        }
+        new GameObject("Minimap").AddComponent<Minimap>().Awake();
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        var start = ZoneSystem.instance?.m_locationInstances.Values.FirstOrDefault(l => l.m_location.m_prefabName == "StartTemple");
+        Move(start?.m_position.x ?? 0f, start?.m_position.z ?? 0f);
+        Say("playing world '" + world.m_name + "' (seed " + world.m_seedName + ")");
+    }
+
+    private static Material WaterMaterial()
+    {
+        var m = new Material();
+        m.SetFloat("_WaterEdge", 10500f);
+        m.SetColor("_SurfaceColor", new Color(0.2f, 0.4f, 0.6f));
+        m.SetColor("_AshlandsSurfaceColor", new Color(0.6f, 0.3f, 0.2f));
+        m.SetColor("_ColorTop", new Color(0.1f, 0.3f, 0.5f));
+        m.SetColor("_AshlandsColorTop", new Color(0.5f, 0.2f, 0.1f));
+        m.SetColor("_ColorBottom", new Color(0.0f, 0.1f, 0.3f));
+        m.SetColor("_AshlandsColorBottom", new Color(0.3f, 0.1f, 0.0f));
+        m.SetColor("_ColorBottomShallow", new Color(0.1f, 0.5f, 0.5f));
+        m.SetColor("_AshlandsColorBottomShallow", new Color(0.5f, 0.3f, 0.1f));
+        return m;
+    }
+
+    private static void Move(float x, float z)
+    {
+        if (Player.m_localPlayer == null) { Say("no world is played"); return; }
+        Player.m_localPlayer.transform.position = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
+    }
+
+    /// <summary>What the game shows: where the player stands, the biome, the ground and the water.</summary>
+    private static void Look()
+    {
+        if (Player.m_localPlayer == null) { Say("no world is played"); return; }
+        Vector3 p = Player.m_localPlayer.transform.position;
+        var global = EnvMan.instance.transform.Find("WaterPlane").Find("watersurface").GetComponent<MeshRenderer>().sharedMaterial;
+        Say(FormattableString.Invariant($"look: position ({p.x:0.0}, {p.z:0.0}), biome {Player.m_localPlayer.GetCurrentBiome()}, terrain {WorldGenerator.instance.GetHeight(p.x, p.z):0.00} m; ")
+            + FormattableString.Invariant($"water edge {global.GetFloat("_WaterEdge"):0} (volumes {string.Join(", ", WaterVolume.Instances.Select(v => v.m_waterSurface.sharedMaterial.GetFloat("_WaterEdge").ToString("0", CultureInfo.InvariantCulture)))}), ")
+            + "surface colour " + global.GetColor("_SurfaceColor"));
+    }
+
+    private static void Logout()
+    {
+        if (s_world == null) { Say("no world is played"); return; }
+        foreach (var volume in WaterVolume.Instances.ToList()) volume.OnDestroy();
+        Player.m_localPlayer = null;
+        Minimap.instance = null;
+        EnvMan.instance = null;
+        ZoneSystem.instance = null;
+        ZNet.instance = null;
+        WorldGenerator.Deitialize();
+        WorldGenerator.Initialize(World.GetMenuWorld());
+        Say("logged out of '" + s_world.m_name + "'");
+        s_world = null;
     }
 
     public static void Frame(float dt)
     {
+        s_frames++;
+        if (Player.m_localPlayer == null) return;
+        Player.m_localPlayer.EdgeOfWorldKill(dt);
+        EnvMan.instance?.UpdateWind(s_frames / 20, dt);
+        Minimap.instance?.Update();
     }
 }
