@@ -17,7 +17,8 @@ public static class Content
             m_minDistanceFromSimilar = minSimilar, m_centerFirst = centreFirst, m_unique = quantity == 1,
         };
 
-    public static List<ZoneSystem.ZoneLocation> Locations() => new List<ZoneSystem.ZoneLocation>
+    /// <summary>The same objects for every world, as the game keeps its location list.</summary>
+    public static readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>
     {
         Location("StartTemple", B.Meadows, 1, 0f, 500f, centreFirst: true),
         Location("Eikthyrnir", B.Meadows, 3, 0f, 1000f, minSimilar: 300f),
@@ -29,7 +30,7 @@ public static class Content
         Location("FaderLocation", B.AshLands, 5, 0f, 0f, maxTerrainDelta: 20f, minSimilar: 1000f),
         Location("Vendor_BlackForest", B.BlackForest, 10, 1500f, 5000f, minSimilar: 500f),
         Location("Hildir_camp", B.Meadows | B.BlackForest, 3, 1000f, 5000f, minSimilar: 1000f),
-        Location("Hildir_cave", B.Mountain, 3, 2000f, 8000f, minAltitude: 60f, maxTerrainDelta: 30f, minSimilar: 1000f),
+        Location("Hildir_cave", B.Mountain, 3, 2000f, 8000f, minAltitude: 120f, maxTerrainDelta: 4f, minSimilar: 1000f),
         Location("BogWitch_Camp", B.Swamp, 4, 2000f, 6000f, minAltitude: -2f, minSimilar: 800f),
         Location("Crypt", B.BlackForest, 40, 600f, 6000f, minSimilar: 200f),
         Location("Runestone_Plains", B.Plains, 20, 3000f, 9000f, minSimilar: 300f),

@@ -99,7 +99,7 @@ public static class Game
             world.m_biomeData.Generate(WorldGenerator.instance);
             var zones = new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
             zones.Awake();
-            zones.m_locations = Content.Locations();
+            zones.m_locations = Content.Locations;
             zones.GenerateLocationsTimeSliced();
         }
         new GameObject("Minimap").AddComponent<Minimap>().Awake();
