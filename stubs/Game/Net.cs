@@ -72,10 +72,10 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    private static World m_world;
+    private World m_world;
     private bool m_isServer;
 
-    public static World World => m_world;
+    public static World World => instance?.m_world;
 
     /// <summary>A server that plays the given world, or a client (world null) waiting for the server's.</summary>
     public void Setup(bool server, World world)
@@ -94,12 +94,18 @@ public class ZNet : MonoBehaviour
 
     public void SendPeerInfo(ZRpc rpc, string password = "")
     {
+        rpc.Invoke("PeerInfo", PeerInfo(password));
+    }
+
+    /// <summary>A server's peer info names its world; a client's carries only the password.</summary>
+    public ZPackage PeerInfo(string password = "")
+    {
         var pkg = new ZPackage();
         pkg.Write(m_isServer ? m_world.m_name : "");
         pkg.Write(m_isServer ? m_world.m_seedName : "");
         pkg.Write(m_isServer ? m_world.m_seed : 0);
         pkg.Write(password ?? "");
-        rpc.Invoke("PeerInfo", pkg);
+        return pkg;
     }
 
     /// <summary>A client learns the server's world from its peer info.</summary>

@@ -39,6 +39,12 @@ public static class Game
                 if (world == null) Say("no world named '" + words[1] + "'");
                 else Play(world);
                 return true;
+            case "join":
+                if (s_world != null) { Say("log out first"); return true; }
+                var served = World.LoadWorld(words[1]);
+                if (served == null) Say("no world named '" + words[1] + "'");
+                else Join(served, words.Skip(2).ToArray());
+                return true;
             case "move": Move(Number(words[1]), Number(words[2])); return true;
             case "look": Look(); return true;
             case "logout": Logout(); return true;
@@ -73,6 +79,47 @@ public static class Game
         new GameObject("ZNet").AddComponent<ZNet>().Setup(true, world);
         LoadScene(world);
     }
+
+    /// <summary>
+    /// A client joining a server that plays the world: the server starts it, both ends connect,
+    /// the server sends its peer info, and the client loads the world the server named, with its
+    /// own saves in the "client" folder. "nomod" plays a server without the plugin (peer info
+    /// only); "protocol n" one whose plugin speaks another protocol.
+    /// </summary>
+    private static void Join(World served, string[] how)
+    {
+        var server = new GameObject("Server").AddComponent<ZNet>();
+        server.Setup(true, served);
+        WorldGenerator.Initialize(served);
+        var toServer = new ZRpc();
+        var toClient = new ZRpc();
+        ZRpc.Link(toServer, toClient);
+        var client = new GameObject("ZNet").AddComponent<ZNet>();
+        client.Setup(false, null);
+        client.OnNewConnection(new ZNetPeer(toServer));
+        server.OnNewConnection(new ZNetPeer(toClient));
+        if (how.Length == 0) server.SendPeerInfo(toClient);
+        else
+        {
+            if (how[0] == "protocol")
+            {
+                var pkg = new ZPackage();
+                pkg.Write(int.Parse(how[1], CultureInfo.InvariantCulture));
+                pkg.Write("9.9.9");
+                pkg.Write(false);
+                pkg.Write("");
+                toClient.Invoke("CBG_WorldPreset", pkg);
+            }
+            toClient.Invoke("PeerInfo", server.PeerInfo());
+        }
+        WorldGenerator.Deitialize();
+        s_serverData = SaveSystem.DataRoot;
+        SaveSystem.DataRoot = System.IO.Path.Combine(SaveSystem.DataRoot, "client");
+        s_world = ZNet.World;
+        LoadScene(s_world);
+    }
+
+    private static string s_serverData;
 
     /// <summary>What loading a world does, after the network knows the world.</summary>
     private static void LoadScene(World world)
@@ -152,6 +199,8 @@ public static class Game
         ZNet.instance = null;
         WorldGenerator.Deitialize();
         WorldGenerator.Initialize(World.GetMenuWorld());
+        if (s_serverData != null) SaveSystem.DataRoot = s_serverData;
+        s_serverData = null;
         Say("logged out of '" + s_world.m_name + "'");
         s_world = null;
     }
