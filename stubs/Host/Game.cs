@@ -10,6 +10,9 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using Worldhalla.API.Settings;
+using Worldhalla.API.Settings.Controls;
+using Worldhalla.Plugin;
 
 public static class Game
 {
@@ -55,6 +58,11 @@ public static class Game
     /// <summary>The new-world panel: name, seed, the preset drop-down entry ("vanilla" for its first), then done.</summary>
     private static void NewWorld(string name, string seed, string preset)
     {
+        if (preset != "vanilla" && BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(WorldhallaPlugin.Guid))
+        {
+            WorldhallaNewWorld(name, seed, preset);
+            return;
+        }
         var menu = FejdStartup.instance;
         menu.OnWorldNew();
         menu.m_newWorldName.text = name;
@@ -71,6 +79,41 @@ public static class Game
         bool existed = World.HaveWorld(name);
         menu.OnNewWorldDone();
         if (!existed && World.HaveWorld(name)) Say("created world '" + name + "' (seed " + seed + ")");
+    }
+
+    /// <summary>
+    /// Worldhalla's create-world dialog: a generator named by its moniker with its default settings,
+    /// or this plugin's generator ("CBG") whose form's preset Select takes the named preset.
+    /// </summary>
+    private static void WorldhallaNewWorld(string name, string seed, string choice)
+    {
+        var generators = WorldhallaPlugin.Generators();
+        Say("Worldhalla generators: " + string.Join(", ", generators.Select(g => g.generator.Name + " (" + g.generator.Moniker + ")")));
+        var pick = generators.FirstOrDefault(g => string.Equals(g.generator.Moniker, choice, StringComparison.OrdinalIgnoreCase));
+        ISettings settings;
+        try
+        {
+            if (pick.generator != null) settings = ((ISettingsHandler)pick.generator).DefaultSettings;
+            else
+            {
+                pick = generators.First(g => g.generator.Moniker == "CBG");
+                var handler = (ISettingsHandler)pick.generator;
+                var form = handler.CreateForm(handler.DefaultSettings);
+                var select = form.Controls.OfType<Select>().First();
+                Say("form '" + select.Label + "': " + string.Join(" | ", select.Options));
+                select.Selected = select.Options.ToList().IndexOf(choice);
+                if (select.Selected < 0) { Say("no option '" + choice + "'"); return; }
+                settings = form.Build();
+            }
+        }
+        catch (SettingsException e)
+        {
+            Say("Worldhalla refused the settings: " + e.Message);
+            return;
+        }
+        if (World.HaveWorld(name)) { Say("a world named '" + name + "' exists"); return; }
+        WorldhallaPlugin.CreateWorld(name, seed, pick.guid, settings);
+        Say("created world '" + name + "' (seed " + seed + ")");
     }
 
     private static void Play(World world)
