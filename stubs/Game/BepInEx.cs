@@ -124,8 +124,11 @@ namespace BepInEx.Configuration
             }
         }
 
+        /// <summary>The entry of a section and key: the one bound before, or a new one holding the stored value.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            var bound = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
+            if (bound != null) return bound;
             var entry = new ConfigEntry<T>(this, section, key, description, defaultValue);
             if (_stored.TryGetValue((section, key), out var text))
                 entry.SetSilently((T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture));
