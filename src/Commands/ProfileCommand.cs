@@ -8,7 +8,6 @@
  * world's shape on whichever thread samples them.
  */
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;

@@ -100,7 +100,6 @@ public class Minimap : MonoBehaviour
     public int m_textureSize = 256;
     /// <summary>Biome colour index per map pixel, row 0 south.</summary>
     public byte[] m_mapTexture;
-    public bool m_loadedFromCache;
     private bool m_hasGenerated;
     private string m_cachedMinimapMetaPath;
     private string m_cachedMinimapPath;
@@ -117,8 +116,7 @@ public class Minimap : MonoBehaviour
         string root = SaveSystem.GetWorldsSaveRootPath(world.m_fileSource);
         m_cachedMinimapPath = Path.Combine(root, "minimap", world.m_name + "_" + world.m_seed + ".map");
         m_cachedMinimapMetaPath = m_cachedMinimapPath + ".meta";
-        m_loadedFromCache = TryLoadMinimapTextureData();
-        if (!m_loadedFromCache) GenerateWorldMap();
+        if (!TryLoadMinimapTextureData()) GenerateWorldMap();
         m_hasGenerated = true;
     }
 

@@ -83,8 +83,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int i) => _children[i];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
@@ -154,7 +152,6 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -173,9 +170,6 @@ namespace UnityEngine
     {
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Abs(float f) => Math.Abs(f);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -183,7 +177,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1e-44f);
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
@@ -241,8 +234,7 @@ namespace UnityEngine
         /// <summary>An integer in min..max-1.</summary>
         public static int Range(int min, int max) => min == max ? min : min + (int)(Next() % (uint)(max - min));
 
-        public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
-        public static float Range(float min, float max) => min + (max - min) * value;
+        public static float Range(float min, float max) => min + (max - min) * ((Next() & 0x7FFFFF) / (float)0x7FFFFF);
     }
 
     public static class Time
@@ -304,9 +296,9 @@ namespace UnityEngine.UI
     {
         public readonly List<string> options = new List<string>();
         public int value { get; set; }
-        public string captionText { get; private set; } = "";
         public void ClearOptions() { options.Clear(); value = 0; }
         public void AddOptions(List<string> add) => options.AddRange(add);
-        public void RefreshShownValue() => captionText = value >= 0 && value < options.Count ? options[value] : "";
+        /// <summary>Nothing is drawn here: the shown entry is always options[value].</summary>
+        public void RefreshShownValue() { }
     }
 }

@@ -486,17 +486,26 @@ public class WorldGenerator
     {
         weight = 0f;
         width = 0f;
-        int cx = (int)Math.Floor(wx / RiverGridSize), cy = (int)Math.Floor(wy / RiverGridSize);
-        for (int i = -1; i <= 1; i++)
-            for (int j = -1; j <= 1; j++)
+        var cell = new Vector2i((int)Math.Floor(wx / RiverGridSize), (int)Math.Floor(wy / RiverGridSize));
+        RiverPoint[] points;
+        // The points of the last cell asked for and its neighbours are kept for the next call.
+        lock (m_riverPoints)
+        {
+            if (!cell.Equals(m_cachedRiverGrid) || m_cachedRiverPoints == null)
             {
-                if (!m_riverPoints.TryGetValue(new Vector2i(cx + i, cy + j), out var points)) continue;
-                foreach (var rp in points)
-                {
-                    float d = Utils.Length(rp.p.x - wx, rp.p.y - wy);
-                    float w = 1f - d / rp.w;
-                    if (w > weight) { weight = w; width = rp.w; }
-                }
+                var near = new List<RiverPoint>();
+                for (int i = -1; i <= 1; i++)
+                    for (int j = -1; j <= 1; j++)
+                        if (m_riverPoints.TryGetValue(new Vector2i(cell.x + i, cell.y + j), out var list)) near.AddRange(list);
+                m_cachedRiverGrid = cell;
+                m_cachedRiverPoints = near.ToArray();
             }
+            points = m_cachedRiverPoints;
+        }
+        foreach (var rp in points)
+        {
+            float w = 1f - Utils.Length(rp.p.x - wx, rp.p.y - wy) / rp.w;
+            if (w > weight) { weight = w; width = rp.w; }
+        }
     }
 }
