@@ -16,7 +16,21 @@ namespace ConfigurableBiomeGeneration.Tests
         private readonly StringBuilder _output = new StringBuilder();
         public readonly string Data;
 
-        public static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "cbg-tests", Guid.NewGuid().ToString("N"));
+        public const string Presets = "BepInEx/config/ConfigurableBiomeGeneration/presets/";
+        public const string BrokenPreset = "name: Broken\nworldRadius: 50\n";
+
+        /// <summary>A new data folder holding the given files (paths relative to it).</summary>
+        public static string NewDataFolder(params (string path, string text)[] files)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "cbg-tests", Guid.NewGuid().ToString("N"));
+            foreach (var (path, text) in files)
+            {
+                string full = Path.Combine(data, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(full));
+                File.WriteAllText(full, text);
+            }
+            return data;
+        }
 
         public HostRun(string data, params string[] args)
         {

@@ -1,6 +1,7 @@
 /*
  * cbg_preview at the main menu and the command-line preview, through the host.
  */
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -34,6 +35,11 @@ namespace ConfigurableBiomeGeneration.Tests
             Assert.Equal(new byte[] { 178, 52, 30 }, Around(biome, 256, 128, 246, 4));           // Ashlands in the south
             Assert.Equal(new byte[] { 160, 220, 235 }, Around(biome, 256, 128, 8, 4));           // Deep North in the north
             Assert.Equal(new byte[] { 30, 70, 140 }, Around(biome, 256, 248, 128, 4));           // the sea ring to the east
+            // Mountain stays out of the Mistlands and Plains rings (to 760 m, less the 120 m border noise).
+            for (int i = 0; i < 256 * 256; i++)
+                if (biome[i * 3] == 235 && biome[i * 3 + 2] == 240)
+                    Assert.True(Math.Sqrt(Math.Pow(i % 256 - 127.5, 2) + Math.Pow(i / 256 - 127.5, 2)) * 5200 / 256 > 620);
+            Assert.Contains(biome.Chunk(3), c => c[0] == 235 && c[2] == 240);
             byte[] rivers = Png.Read(File.ReadAllBytes(Path.Combine(host.PreviewsDir, "alpha_rivers.png")), out _, out _);
             Assert.Contains(rivers, b => b == 255);
             Assert.Contains(rivers, b => b == 140);                                          // ponds
@@ -61,11 +67,7 @@ namespace ConfigurableBiomeGeneration.Tests
         [Fact]
         public void PreviewErrorsAreReported()
         {
-            string data = HostRun.NewDataFolder();
-            string presets = Path.Combine(data, "BepInEx", "config", "ConfigurableBiomeGeneration", "presets");
-            Directory.CreateDirectory(presets);
-            File.WriteAllText(Path.Combine(presets, "broken.yaml"), "name: Broken\nworldRadius: [1, 2\n");
-            using var host = new HostRun(data);
+            using var host = new HostRun(HostRun.NewDataFolder((HostRun.Presets + "broken.yaml", "name: Broken\nworldRadius: [1, 2\n")));
             host.Send("cbg_preview");
             host.Send("cbg_preview nosuch 1");
             host.Send("cbg_preview broken 1");
@@ -73,7 +75,7 @@ namespace ConfigurableBiomeGeneration.Tests
             host.Send("cbg_preview inverted-compact 2 128");
             string log = host.WaitFor("cbg_preview: done");
             Assert.Contains("Usage: cbg_preview <preset|vanilla> <seed> [size=1024]. Presets: broken.yaml, inverted-compact-round.yaml, inverted-compact.yaml", log);
-            Assert.Contains("cbg_preview: no preset 'nosuch' in " + presets + ". Presets: broken.yaml", log);
+            Assert.Contains("cbg_preview: no preset 'nosuch' in " + host.PresetsDir + ". Presets: broken.yaml", log);
             Assert.Contains("cbg_preview: broken.yaml has errors (see the log).", log);
             Assert.Matches(@"is not a usable preset:\r?\n  line \d+, column \d+: ", log);
             Assert.Contains("cbg_preview: a preview is already running.", log);

@@ -19,15 +19,11 @@ namespace ConfigurableBiomeGeneration.Tests
         [Fact]
         public void LocationsFollowThePresetAndTheGuaranteedList()
         {
-            string data = HostRun.NewDataFolder();
-            string config = Path.Combine(data, "BepInEx", "config");
-            Directory.CreateDirectory(Path.Combine(config, "ConfigurableBiomeGeneration", "presets"));
             // Every count kept, no Plains ring, a thin Black Forest ring.
-            File.WriteAllText(Path.Combine(config, "ConfigurableBiomeGeneration", "presets", "few.yaml"), PresetTexts.DefaultPreset
-                .Replace("countMultiplier: auto", "countMultiplier: 1").Replace("biome: Plains,      to: 0.40", "biome: Meadows,     to: 0.40")
-                .Replace("biome: Swamp,       to: 0.58", "biome: Swamp,       to: 0.79"));
-            File.WriteAllText(Path.Combine(config, "ValvoVex.ConfigurableBiomeGeneration.cfg"), "[Locations]\nGuaranteed = GoblinKing, Bonemass, NoSuchPlace\n");
-            using var host = new HostRun(data);
+            string few = PresetTexts.DefaultPreset.Replace("countMultiplier: auto", "countMultiplier: 1")
+                .Replace("biome: Plains,      to: 0.40", "biome: Meadows,     to: 0.40").Replace("biome: Swamp,       to: 0.58", "biome: Swamp,       to: 0.79");
+            using var host = new HostRun(HostRun.NewDataFolder((HostRun.Presets + "few.yaml", few),
+                ("BepInEx/config/ValvoVex.ConfigurableBiomeGeneration.cfg", "[Locations]\nGuaranteed = GoblinKing, Bonemass, NoSuchPlace\n")));
             string log = host.Run("new w1 alpha few", "new w2 beta vanilla", "play w1", "logout", "play w2", "look");
             Assert.Contains("Location adjustments (x1, distances mirrored over 1900 m, spacing x0.25", log);
             Assert.Contains("  Crypt: BlackForest, 40->40, [600..6000] -> [760..1786], similar 200 -> 50", log);

@@ -30,13 +30,9 @@ namespace ConfigurableBiomeGeneration.Tests
         [Fact]
         public void OlderDefaultsAreUpgradedAndEditsKept()
         {
-            string data = HostRun.NewDataFolder();
-            string presets = Path.Combine(data, "BepInEx", "config", "ConfigurableBiomeGeneration", "presets");
-            Directory.CreateDirectory(presets);
-            File.WriteAllText(Path.Combine(presets, "inverted-compact.yaml"), PresetTexts.PreviousDefaults[2]);
-            File.WriteAllText(Path.Combine(presets, "README.txt"), "old");
-            string cfg = Path.Combine(data, "BepInEx", "config", "ValvoVex.ConfigurableBiomeGeneration.cfg");
-            File.WriteAllText(cfg, "[Locations]\nGuaranteed = StartTemple, Eikthyrnir, GDKing, Bonemass, Dragonqueen, GoblinKing, Mistlands_DvergrBossEntrance1, FaderLocation, Vendor_BlackForest, Hildir_camp, BogWitch_Camp\n");
+            string data = HostRun.NewDataFolder((HostRun.Presets + "inverted-compact.yaml", PresetTexts.PreviousDefaults[2]), (HostRun.Presets + "README.txt", "old"),
+                ("BepInEx/config/ValvoVex.ConfigurableBiomeGeneration.cfg", "[Locations]\nGuaranteed = StartTemple, Eikthyrnir, GDKing, Bonemass, Dragonqueen, GoblinKing, Mistlands_DvergrBossEntrance1, FaderLocation, Vendor_BlackForest, Hildir_camp, BogWitch_Camp\n"));
+            string presets = Path.Combine(data, HostRun.Presets), cfg = Path.Combine(data, "BepInEx", "config", "ValvoVex.ConfigurableBiomeGeneration.cfg");
             using (var host = new HostRun(data))
                 Assert.Contains("Locations / Guaranteed: updated from an older default", host.Run());
             string upgraded = File.ReadAllText(Path.Combine(presets, "inverted-compact.yaml"));

@@ -15,16 +15,10 @@ namespace ConfigurableBiomeGeneration.Tests
         [Fact]
         public void NewWorldsGetACopyOfTheirPreset()
         {
-            string data = HostRun.NewDataFolder();
-            string presets = Path.Combine(data, "BepInEx", "config", "ConfigurableBiomeGeneration", "presets");
-            Directory.CreateDirectory(presets);
-            File.WriteAllText(Path.Combine(presets, "broken.yaml"), "name: Broken\nworldRadius: 50\n");
-            Directory.CreateDirectory(Path.Combine(data, "worlds_local"));
-            File.WriteAllText(Path.Combine(data, "worlds_local", "w2.cbg.yaml"), "stray");
-            using var host = new HostRun(data);
+            using var host = new HostRun(HostRun.NewDataFolder((HostRun.Presets + "broken.yaml", HostRun.BrokenPreset), ("worlds_local/w2.cbg.yaml", "stray")));
             string log = host.Run("new w1 s1 inverted-compact", "new w2 s2 vanilla", "new w3 s3 broken", "new w1 s4 vanilla");
             Assert.Contains("preset drop-down: Biome preset: Vanilla (off) | Biome preset: broken | Biome preset: inverted-compact-round | Biome preset: inverted-compact", log);
-            Assert.Equal(File.ReadAllText(Path.Combine(presets, "inverted-compact.yaml")), File.ReadAllText(Path.Combine(Worlds(host), "w1.cbg.yaml")));
+            Assert.Equal(File.ReadAllText(Path.Combine(host.PresetsDir, "inverted-compact.yaml")), File.ReadAllText(Path.Combine(Worlds(host), "w1.cbg.yaml")));
             Assert.Contains("World 'w2' is vanilla: removed the old", log);
             Assert.False(File.Exists(Path.Combine(Worlds(host), "w2.cbg.yaml")));
             Assert.Contains("World 'w3' was created as VANILLA: the chosen preset broken.yaml has errors", log);

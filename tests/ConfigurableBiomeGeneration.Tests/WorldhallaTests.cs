@@ -25,15 +25,11 @@ namespace ConfigurableBiomeGeneration.Tests
         [Fact]
         public void TheCreateWorldFormChecksThePresetAndSavesItsSettings()
         {
-            string data = HostRun.NewDataFolder();
-            string presets = Path.Combine(data, "BepInEx", "config", "ConfigurableBiomeGeneration", "presets");
-            Directory.CreateDirectory(presets);
-            File.WriteAllText(Path.Combine(presets, "broken.yaml"), "name: Broken\nworldRadius: 50\n");
-            using var host = new HostRun(data, "--worldhalla");
+            using var host = new HostRun(HostRun.NewDataFolder((HostRun.Presets + "broken.yaml", HostRun.BrokenPreset)), "--worldhalla");
             string log = host.Run("new w0 alpha broken", "new w1 alpha inverted-compact");
             Assert.Contains("form 'Biome preset': broken | inverted-compact-round | inverted-compact", log);
             Assert.Contains("Worldhalla refused the settings: Preset 'broken' has errors: worldRadius 50 must be 1000..10000; landRadius 1900 must be 300..worldRadius; rings: at least one ring is needed", log);
-            byte[] binding = File.ReadAllBytes(Path.Combine(data, "worlds_local", "w1.worldhalla"));
+            byte[] binding = File.ReadAllBytes(Path.Combine(host.Data, "worlds_local", "w1.worldhalla"));
             Assert.StartsWith("ValvoVex.ConfigurableBiomeGeneration\nCBG1inverted-compact\n# Configurable", Encoding.UTF8.GetString(binding));
         }
 
