@@ -71,7 +71,7 @@ namespace ConfigurableBiomeGeneration.Tests
             host.Send("cbg_preview");
             host.Send("cbg_preview nosuch 1");
             host.Send("cbg_preview broken 1");
-            host.Send("cbg_preview inverted-compact 1 128");
+            host.Send("cbg_preview inverted-compact 1 512");
             host.Send("cbg_preview inverted-compact 2 128");
             string log = host.WaitFor("cbg_preview: done");
             Assert.Contains("Usage: cbg_preview <preset|vanilla> <seed> [size=1024]. Presets: broken.yaml, inverted-compact-round.yaml, inverted-compact.yaml", log);

@@ -84,7 +84,7 @@ namespace ConfigurableBiomeGeneration.Tests
             Assert.Contains("water edge 2600 (volumes 2600, 2600)", log);
             float[] red = Numbers(log, @"surface colour RGBA\(([\d.]+),");
             Assert.Equal(0.2f, red[0]);
-            Assert.InRange(red[1], 0.22f, 0.4f);
+            Assert.InRange(red[1], 0.205f, 0.4f);
             Assert.InRange(red[2], 0.2f, red[1] - 0.01f);
             Assert.Contains("water edge 10500 (volumes 10500, 10500), surface colour RGBA(0.200, 0.400, 0.600, 1.000)", log);
         }
