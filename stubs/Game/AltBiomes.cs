@@ -129,7 +129,7 @@ public class AltBiomeWorldData
                 {
                     var p = queue.Dequeue();
                     sector.Points.Add(p);
-                    foreach (var n in new[] { new Vector2i(p.x - 1, p.y), new Vector2i(p.x + 1, p.y), new Vector2i(p.x, p.y - 1), new Vector2i(p.x, p.y + 1) })
+                    foreach (var n in Around(p))
                         if (tryFill(sector, (short)n.x, (short)n.y))
                         {
                             PointSectors[n.x, n.y] = sector;
@@ -144,12 +144,18 @@ public class AltBiomeWorldData
             }
         foreach (var sector in Sectors)
             foreach (var p in sector.Points)
-                foreach (var n in new[] { new Vector2i(p.x - 1, p.y), new Vector2i(p.x + 1, p.y), new Vector2i(p.x, p.y - 1), new Vector2i(p.x, p.y + 1) })
+                foreach (var n in Around(p))
                 {
-                    var other = n.x >= 0 && n.y >= 0 && n.x < MapSize && n.y < MapSize ? PointSectors[n.x, n.y] : null;
+                    var other = SectorAt(n);
                     if (other != null && other != sector) sector.Neighbours.Add(other);
                 }
     }
+
+    private static Vector2i[] Around(Vector2i p) =>
+        new[] { new Vector2i(p.x - 1, p.y), new Vector2i(p.x + 1, p.y), new Vector2i(p.x, p.y - 1), new Vector2i(p.x, p.y + 1) };
+
+    /// <summary>The sector holding a map point; null off the map or before the point is taken.</summary>
+    private BiomeSector SectorAt(Vector2i n) => n.x >= 0 && n.y >= 0 && n.x < MapSize && n.y < MapSize ? PointSectors[n.x, n.y] : null;
 
     /// <summary>Whether the point can join the sector: on the map, of the sector's biome and not taken yet.</summary>
     private bool tryFill(BiomeSector pSector, short x, short y)
@@ -167,8 +173,8 @@ public class AltBiomeWorldData
             sy += MapSpaceToWorldSpace(p.y);
             sh += m_pointHeight[p.y * MapSize + p.x];
             bool edge = false;
-            foreach (var n in new[] { new Vector2i(p.x - 1, p.y), new Vector2i(p.x + 1, p.y), new Vector2i(p.x, p.y - 1), new Vector2i(p.x, p.y + 1) })
-                edge |= n.x < 0 || n.y < 0 || n.x >= MapSize || n.y >= MapSize || PointSectors[n.x, n.y] != sector;
+            foreach (var n in Around(p))
+                edge |= SectorAt(n) != sector;
             if (edge) sector.EdgeCount++;
         }
         int count = Math.Max(1, sector.Points.Count);

@@ -346,16 +346,19 @@ public class WorldGenerator
     {
         float angle = WorldAngle(wx, wy) * 100f;
         float inside = ashlandsMinDistance + angle - Utils.Length(wx, wy + ashlandsYOffset);
-        float gap = 400f;
-        if (inside < 0f || inside > gap) return height;
-        return Mathf.Lerp(Math.Min(height, 10f), height, inside / gap);
+        return Gap(height, inside, 400f);
     }
 
     public static float CreateDeepNorthGap(float wx, float wy, float height)
     {
         float angle = WorldAngle(wx, wy) * 100f;
         float inside = 12000f + angle - Utils.Length(wx, wy + 4000f);
-        float gap = 400f;
+        return Gap(height, inside, 400f);
+    }
+
+    /// <summary>Lowers the ground to sea towards a pole border, over the gap's width inside it.</summary>
+    private static float Gap(float height, float inside, float gap)
+    {
         if (inside < 0f || inside > gap) return height;
         return Mathf.Lerp(Math.Min(height, 10f), height, inside / gap);
     }

@@ -36,12 +36,12 @@ public static class Content
         Location("Runestone_Plains", B.Plains, 20, 3000f, 9000f, minSimilar: 300f),
     };
 
-    public static void FillAltBiomes()
+    /// <summary>The same objects for every world, like the locations.</summary>
+    public static readonly List<AltBiome> AltBiomes = new List<AltBiome>
     {
-        if (AltBiomeList.m_altBiomes.Count > 0) return;
-        AltBiomeList.m_altBiomes.Add(new AltBiome { m_name = "Meadows_Flowers", m_biome = B.Meadows, m_minDistanceFromCenter = 1000f, m_minEdgeSize = 20, m_minAvgHeight = 32f });
-        AltBiomeList.m_altBiomes.Add(new AltBiome { m_name = "BlackForest_Burnt", m_biome = B.BlackForest, m_minDistanceFromCenter = 3000f, m_requireNeighbor = B.Swamp, m_minAmountSpawned = 1 });
-        AltBiomeList.m_altBiomes.Add(new AltBiome { m_name = "Plains_Dunes", m_biome = B.Plains, m_minDistanceFromCenter = 5000f, m_aboveWorldY = -8000f, m_minAmountSpawned = 2, m_addLocations = { "GoblinCamp" } });
-        AltBiomeList.m_altBiomes.Add(new AltBiome { m_name = "Mistlands_Crystal", m_biome = B.Mistlands, m_minDistanceFromCenter = 7000f, m_minAvgHeight = 50f, m_notNeighbor = B.Plains });
-    }
+        new AltBiome { m_name = "Meadows_Flowers", m_biome = B.Meadows, m_minDistanceFromCenter = 1000f, m_minEdgeSize = 20, m_minAvgHeight = 32f },
+        new AltBiome { m_name = "BlackForest_Burnt", m_biome = B.BlackForest, m_minDistanceFromCenter = 3000f, m_requireNeighbor = B.Swamp, m_minAmountSpawned = 1 },
+        new AltBiome { m_name = "Plains_Dunes", m_biome = B.Plains, m_minDistanceFromCenter = 5000f, m_aboveWorldY = -8000f, m_minAmountSpawned = 2, m_addLocations = { "GoblinCamp" } },
+        new AltBiome { m_name = "Mistlands_Crystal", m_biome = B.Mistlands, m_minDistanceFromCenter = 7000f, m_minAvgHeight = 50f, m_notNeighbor = B.Plains },
+    };
 }

@@ -37,16 +37,12 @@ public static class Game
         {
             case "new": NewWorld(words[1], words[2], words[3]); return true;
             case "play":
+            case "join":
                 if (s_world != null) { Say("log out first"); return true; }
                 var world = World.LoadWorld(words[1]);
                 if (world == null) Say("no world named '" + words[1] + "'");
-                else Play(world);
-                return true;
-            case "join":
-                if (s_world != null) { Say("log out first"); return true; }
-                var served = World.LoadWorld(words[1]);
-                if (served == null) Say("no world named '" + words[1] + "'");
-                else Join(served, words.Skip(2).ToArray());
+                else if (words[0] == "play") Play(world);
+                else Join(world, words.Skip(2).ToArray());
                 return true;
             case "move": Move(Number(words[1]), Number(words[2])); return true;
             case "look": Look(); return true;
@@ -184,7 +180,7 @@ public static class Game
         }
         if (ZNet.instance.IsServer())
         {
-            Content.FillAltBiomes();
+            AltBiomeList.m_altBiomes = Content.AltBiomes;
             world.m_biomeData = new AltBiomeWorldData();
             world.m_biomeData.Generate(WorldGenerator.instance);
             var zones = new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
