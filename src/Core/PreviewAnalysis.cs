@@ -152,9 +152,9 @@ public sealed class PreviewAnalysis
                     if (biomes[o] != BiomeId.Swamp) continue;
                     float wx = -extent + (i + 0.5f) * step, wz = extent - (j + 0.5f) * step;
                     // The floored x box goes in the high 32 bits and z in the low 32 bits. The
-                    // cast to uint stops a negative z, such as floor(-10/64) = -1, from
-                    // sign-extending over the x bits.
-                    long key = ((long)Math.Floor(wx / boxN) << 32) ^ (uint)Math.Floor(wz / boxN);
+                    // cast to int and then uint keeps a negative z, such as floor(-10/64) = -1,
+                    // apart from the other boxes without sign-extending over the x bits.
+                    long key = ((long)Math.Floor(wx / boxN) << 32) ^ (uint)(int)Math.Floor(wz / boxN);
                     if (!clusters.TryGetValue(key, out var c)) clusters[key] = c = new int[2];
                     c[0]++; swampCells++;
                     if (heights[o] < 30) { c[1]++; swampWet++; }

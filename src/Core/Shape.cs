@@ -706,10 +706,10 @@ namespace ConfigurableBiomeGeneration.Core
         // Random point whose ring distance falls in [dMin, dMax].
         public bool RandomInBand(Random rng, float dMin, float dMax, out float x, out float z)
         {
-            // Samples from a land ellipse just large enough to reach dMax plus the noise and 50 m,
-            // capped at 1.2. Points are rejected until the ring distance falls in the band. After
-            // 400 misses it returns false with the point set to the origin.
-            float scale = Math.Min(1.2f, (dMax + this.Amplitude + 50f) / this.L);
+            // Samples from a land ellipse just large enough to reach dMax plus the noise and 50 m on
+            // its longer axis, capped at 1.2. Points are rejected until the ring distance falls in
+            // the band. After 400 misses it returns false with the point set to the origin.
+            float scale = Math.Min(1.2f, 1f - (this.L - dMax - this.Amplitude - 50f) / Math.Max(this.AxisEW, this.AxisNS));
             for (int i = 0; i < 400; i++)
             {
                 RandomInLand(rng, scale, out x, out z);

@@ -300,7 +300,7 @@ namespace ConfigurableBiomeGeneration.Patches
         }
 
         // Blends the water's colors towards its Ashlands colors while the local player is in the Ashlands,
-        // for presets whose pole scale is below 1; the vanilla colors come back once the world is vanilla.
+        // for presets whose pole scale is below 1; the vanilla colors come back on every reset.
         internal static class WaterTint
         {
             /// <summary>
@@ -348,10 +348,10 @@ namespace ConfigurableBiomeGeneration.Patches
 
             public static void Reset()
             {
-                // While a preset is active, progress only drops to 0 and the next Update applies
-                // again from there; for a vanilla world the saved originals are written back once.
+                // Progress drops to 0 and the saved originals are written back once, so a tinting
+                // preset's next Update applies again from there and any other world keeps them.
                 s_progress = 0f;
-                if (s_applied && ConfigurableBiomeGeneration.Game.ActiveWorld.Global == null)
+                if (s_applied)
                 {
                     ForEachMaterial(RestoreVanilla);
                     s_applied = false;

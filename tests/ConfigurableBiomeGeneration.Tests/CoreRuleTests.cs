@@ -1,6 +1,7 @@
 /*
  * The rules src/Core's jobs rest on: preset checks, YAML errors, the conflict rules, biome names,
- * the shape's geometry, the water network, the PNG encoder, the jump labels and the boat reach.
+ * the shape's geometry, the water network, the PNG encoder, the jump labels, the boat reach and
+ * the swamp cells.
  */
 using System;
 using System.Linq;
@@ -277,6 +278,16 @@ namespace ConfigurableBiomeGeneration.Tests
             var blocked = new PreviewAnalysis(shape, n, extent, Grid(dammed), dammed);
             Assert.NotEmpty(blocked.Rivers);
             Assert.All(blocked.Rivers, r => Assert.False(r.ReachesInnerRing));
+        }
+
+        [Fact]
+        public void SwampIsCountedIn64MetreCellsNorthAndSouth()
+        {
+            // Swamp over a 512 m square: 8 x 8 cells of 64 m, half of them south of the centre.
+            int n = 64;
+            var analysis = new PreviewAnalysis(Prepared(), n, 256f, Enumerable.Repeat(40f, n * n).ToArray(), (x, z) => 40f,
+                Enumerable.Repeat(BiomeId.Swamp, n * n).ToArray());
+            Assert.Equal(64, analysis.SwampCells);
         }
     }
 }

@@ -1,6 +1,7 @@
 /*
  * The rules src/Game and src/Patches rest on: the shape scopes, the world constants, the
- * Worldhalla handoff, the preset files, the guaranteed-locations setting and the swap transpiler.
+ * Worldhalla handoff, the preset files, the guaranteed-locations setting, the swap transpiler and
+ * the water tint.
  */
 using System;
 using System.Collections.Generic;
@@ -14,6 +15,7 @@ using ConfigurableBiomeGeneration.Core;
 using ConfigurableBiomeGeneration.Game;
 using ConfigurableBiomeGeneration.Patches;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace ConfigurableBiomeGeneration.Tests
@@ -170,6 +172,47 @@ namespace ConfigurableBiomeGeneration.Tests
             Assert.DoesNotContain(result, ci => ci.opcode == OpCodes.Ldc_R4 && (float)ci.operand == 10500f);
             Assert.Equal(before + 1, (int)missing.GetValue(null));
             Assert.Contains("GameRuleTests.Literals has no literal 12000 (test)", output.ToString());
+        }
+
+        [Fact]
+        public void EveryPresetChangeTakesTheWaterTintBackToTheOriginalColours()
+        {
+            Color surface = new Color(0.2f, 0.4f, 0.6f), ashlands = new Color(0.6f, 0.3f, 0.2f);
+            var volume = new GameObject("water").AddComponent<WaterVolume>();
+            volume.m_waterSurface = volume.gameObject.AddComponent<MeshRenderer>();
+            var mat = volume.m_waterSurface.sharedMaterial = new Material();
+            mat.SetColor("_SurfaceColor", surface);
+            mat.SetColor("_AshlandsSurfaceColor", ashlands);
+            WaterVolume.Instances.Add(volume);
+            MapAndWaterPatches.WaterTint.Init(mat);
+            WorldGenerator.Initialize(new World("tint", "tint"));
+            Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
+            // A preset comes in, and the player stands at z for a second (the game's own Ashlands lie south).
+            void Play(Shape shape, float z)
+            {
+                ActiveWorld.SetGlobal(shape);
+                MapAndWaterPatches.RefreshWaterEdge();
+                Player.m_localPlayer.transform.position = new Vector3(0f, 0f, z);
+                MapAndWaterPatches.WaterTint.Update(1f);
+            }
+            try
+            {
+                Play(CoreRuleTests.Round(), -9000f);
+                Assert.NotEqual(surface, mat.GetColor("_SurfaceColor"));
+                Play(CoreRuleTests.Round(), 0f);
+                Assert.Equal(surface, mat.GetColor("_SurfaceColor"));
+                // A preset whose poles keep their vanilla size does not tint: both originals come back.
+                Play(CoreRuleTests.Round(), -9000f);
+                Play(new Shape(CoreRuleTests.Parse(PresetTexts.RoundPreset.Replace("scaleWithWorld: true", "scaleWithWorld: false")), 7), -9000f);
+                Assert.Equal((surface, ashlands), (mat.GetColor("_SurfaceColor"), mat.GetColor("_AshlandsSurfaceColor")));
+            }
+            finally
+            {
+                ActiveWorld.SetGlobal(null);
+                WaterVolume.Instances.Remove(volume);
+                Player.m_localPlayer = null;
+                WorldGenerator.Deitialize();
+            }
         }
     }
 }
