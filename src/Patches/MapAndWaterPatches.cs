@@ -276,9 +276,9 @@ namespace ConfigurableBiomeGeneration.Patches
         }
 
         /// <summary>
-        /// Sets the edge on every live water volume and on the global plane, then resets the tint
-        /// so it starts again from the normal colours, or so the originals are written back in a
-        /// vanilla world.
+        /// Sets the edge on every live water volume and on the global plane, then resets the tint,
+        /// which writes the originals back in any world, so a tinting preset starts again from
+        /// the normal colours.
         /// </summary>
         internal static void RefreshWaterEdge()
         {
