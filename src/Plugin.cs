@@ -36,7 +36,7 @@ namespace ConfigurableBiomeGeneration
     [BepInDependency("expand_world_size", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("expand_world_data", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("expand_world_rivers", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("dev.gurebu.worldhalla", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(WorldhallaLink.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInIncompatibility("BetterContinents")]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public class Plugin : BaseUnityPlugin

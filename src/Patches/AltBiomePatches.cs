@@ -139,7 +139,7 @@ namespace ConfigurableBiomeGeneration.Patches
             return slice[y * size + x] == id;
         }
 
-        // Original limits of each alt biome; the distance from the centre scales with the world's area factor,
+        // Original limits of each alt biome; the distance from the centre scales with the land radius factor,
         // the world-position limits with its radius factor. Restored once generation is done.
         private static readonly Dictionary<AltBiome, float[]> Originals = new Dictionary<AltBiome, float[]>();
 
@@ -147,18 +147,18 @@ namespace ConfigurableBiomeGeneration.Patches
         {
             Shape shape = ActiveWorld.Global;
             if (shape == null) return;
-            // Factors are relative to 10000; for example, R = 5000 gives radiusK 0.5, halving
-            // every world-position limit.
-            float areaK = shape.L / 10000f, radiusK = shape.R / 10000f;
+            // Factors are relative to the vanilla radius 10000; for example, R = 5000 gives
+            // radiusK 0.5, halving every world-position limit.
+            float landK = shape.L / Shape.VanillaRadius, radiusK = shape.R / Shape.VanillaRadius;
             foreach (AltBiome altBiome in AltBiomeList.m_altBiomes)
             {
                 // Captured only once per alt biome, so a later generation scales from the unscaled
-                // values instead of compounding: with areaK 2, 1000 becomes 2000 every time, never
+                // values instead of compounding: with landK 2, 1000 becomes 2000 every time, never
                 // 4000.
                 if (!Originals.ContainsKey(altBiome)) Originals[altBiome] = new[]
                     { altBiome.m_minDistanceFromCenter, altBiome.m_aboveWorldX, altBiome.m_belowWorldX, altBiome.m_aboveWorldY, altBiome.m_belowWorldY };
                 float[] v = Originals[altBiome];
-                altBiome.m_minDistanceFromCenter = v[0] * areaK;
+                altBiome.m_minDistanceFromCenter = v[0] * landK;
                 altBiome.m_aboveWorldX = v[1] * radiusK; altBiome.m_belowWorldX = v[2] * radiusK;
                 altBiome.m_aboveWorldY = v[3] * radiusK; altBiome.m_belowWorldY = v[4] * radiusK;
             }

@@ -236,7 +236,7 @@ namespace ConfigurableBiomeGeneration.Patches
             var shape = ActiveWorld.Global;
             var report = new StringBuilder();
             if (shape != null)
-                report.Append($"Location adjustments (x{shape.LocationFactor:0.####}, distances {(shape.InvertLocations ? "mirrored" : "scaled")} over {shape.L:0} m, spacing x{shape.R / 10000f:0.###}; 0 = no limit). name: biome, quantity, distance -> new");
+                report.Append($"Location adjustments (x{shape.LocationFactor:0.####}, distances {(shape.InvertLocations ? "mirrored" : "scaled")} over {shape.L:0} m, spacing x{shape.R / Shape.VanillaRadius:0.###}; 0 = no limit). name: biome, quantity, distance -> new");
             // Names are matched case-insensitively. The seen set collects the guaranteed names
             // that actually exist among enabled locations, for the warning at the end.
             var guaranteed = new HashSet<string>(PluginConfig.GuaranteedLocations(), StringComparer.OrdinalIgnoreCase);
@@ -244,7 +244,7 @@ namespace ConfigurableBiomeGeneration.Patches
             // placements active this pass, for the zone budgets
             var active = new List<ZoneSystem.ZoneLocation>();
             // With no shape the factor is 1, and in that case the loop below never uses it anyway.
-            var scale = shape == null ? 1f : shape.R / 10000f;
+            var scale = shape == null ? 1f : shape.R / Shape.VanillaRadius;
             foreach (var loc in zs.m_locations)
             {
                 if (loc == null) continue;

@@ -127,7 +127,7 @@ namespace ConfigurableBiomeGeneration.Patches
             return string.Join("\n", new[]
             {
                 CacheKeyVersion,
-                "mod 1.0.2",
+                "mod " + Plugin.PluginVersion,
                 "seed " + ZNet.World.m_seed.ToString(CultureInfo.InvariantCulture),
                 "preset " + preset,
                 "texture " + minimap.m_textureSize.ToString(CultureInfo.InvariantCulture),

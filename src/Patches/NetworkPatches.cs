@@ -64,7 +64,7 @@ namespace ConfigurableBiomeGeneration.Patches
             {
                 var pkg = new ZPackage();
                 pkg.Write(Protocol);
-                pkg.Write("1.0.2");
+                pkg.Write(Plugin.PluginVersion);
                 // A flag plus an empty string for vanilla, because the reader always reads all
                 // four fields in this order.
                 pkg.Write(ServerPresetText != null);
@@ -86,7 +86,7 @@ namespace ConfigurableBiomeGeneration.Patches
                 if (protocol != Protocol)
                 {
                     Log.Error($"The server sent world-preset protocol {protocol} (mod {version}); this client " +
-                        $"speaks {Protocol} (1.0.2). Generating vanilla - " +
+                        $"speaks {Protocol} ({Plugin.PluginVersion}). Generating vanilla - " +
                         $"update the mod on both sides.");
                     // On a protocol mismatch s_received stays false, so ClientShape falls back to
                     // vanilla.

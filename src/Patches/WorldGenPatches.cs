@@ -563,7 +563,7 @@ namespace ConfigurableBiomeGeneration.Patches
             string owner = WorldhallaLink.BoundGeneratorGuid(world);
             // A false result means the world is bound to another generator, and this mod then
             // generates nothing for it.
-            if (!ModCompatRules.StandalonePresetApplies(owner, "ValvoVex.ConfigurableBiomeGeneration"))
+            if (!ModCompatRules.StandalonePresetApplies(owner, WorldhallaLink.GeneratorGuid))
             {
                 Log.Info($"World '{world.m_name}' is a Worldhalla world of generator '{owner}': this mod leaves it alone" +
                     (presetText != null ? $" and ignores the stray {presetPath}." : "."));

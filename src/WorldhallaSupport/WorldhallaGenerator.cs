@@ -127,7 +127,7 @@ namespace ConfigurableBiomeGeneration.WorldhallaSupport
             // It tries the "inverted-compact" file first. Any failure, whether the file is
             // missing, unreadable or invalid, falls back to the built-in YAML under a "(built-in)"
             // name.
-            try { return FromFile(Path.GetFileNameWithoutExtension("inverted-compact.yaml")); }
+            try { return FromFile(Path.GetFileNameWithoutExtension(PresetTexts.DefaultFileName)); }
             catch (Exception) { return Checked("inverted-compact (built-in)", BuiltInYaml); }
         }
 
@@ -180,39 +180,7 @@ namespace ConfigurableBiomeGeneration.WorldhallaSupport
         /// Default uses this preset when no file can be loaded, and it still passes through Checked
         /// like any file.
         /// </summary>
-        private const string BuiltInYaml =
-            "# Configurable Biome Generation preset. Every field is explained in README.txt next to this file.\n" +
-            "# A world copies its preset when it is created (<world>.cbg.yaml next to the world save),\n" +
-            "# so editing this file later does not change worlds that already exist.\n" +
-            "name: Inverted Compact\n" +
-            "worldRadius: 2500\n" +
-            "edgeSize: 100\n" +
-            "# Oval land, long side east-west. Every ring keeps its width in metres all the way round, so the\n" +
-            "# extra room goes to the middle: the Mistlands grows most. The coast keeps poleGap of sea to the\n" +
-            "# Ashlands / Deep North and edgeGap to the world edge.\n" +
-            "landShape: { eastWest: 2300, northSouth: 1900, poleGap: 150, edgeGap: 150 }\n" +
-            "flattenCentre: false\n" +
-            "borderNoise: { amplitude: 120, wavelength: 600 }\n" +
-            "borderBlend: 200\n" +
-            "borderBlendOverrides: { Mistlands-Plains: 300, Plains-Swamp: 120, Swamp-BlackForest: 120 }\n" +
-            "rings:\n" +
-            "  - { biome: Mistlands,   to: 0.21 }\n" +
-            "  - { biome: Plains,      to: 0.40 }\n" +
-            "  - { biome: Swamp,       to: 0.58 }\n" +
-            "  - { biome: BlackForest, to: 0.82 }\n" +
-            "  - { biome: Meadows,     to: 1.00 }\n" +
-            "mountains: { coverage: 0.10, style: ridges, foothillWidth: 250, minBaseHeight: 0.4, allowedRings: [Swamp, BlackForest] }\n" +
-            "rivers: { mainCount: 6, reachCentre: true, tributaries: 2, minWidth: 30, maxWidth: 50, depth: 6, meander: 0.35, marshWidth: [2, 6] }\n" +
-            "ponds: { perKm2: 3, minRadius: 15, maxRadius: 70, depth: 4, connectToRivers: 0.3 }\n" +
-            "biomeHeight: { Swamp: { waterTarget: 0.5 } }\n" +
-            "poles: { scaleWithWorld: true }\n" +
-            "locations: { countMultiplier: auto, invertDistances: true }\n" +
-            "# Optional (defaults shown):\n" +
-            "# coastWidth: 150\n" +
-            "# landFloor: 0.17\n" +
-            "# seaDepth: 30\n" +
-            "# mountains: wavelength 700, lift 0.4\n" +
-            "# rivers: centreLake 90, bank 30, vanillaStreams false\n";
+        private const string BuiltInYaml = PresetTexts.DefaultPreset;
     }
 
     /// <summary>Worldhalla's create-world screen for this mod: choose a preset file.</summary>
