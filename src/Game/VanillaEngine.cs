@@ -104,9 +104,9 @@ namespace ConfigurableBiomeGeneration.Game
                 expected.Add(UnityEngine.Random.Range(-10000, 10000));
                 UnityEngine.Random.state = saved;
 
-                UnityRandomPort.WorldOffsets(seed, out var p0, out var p1, out var p2, out var p3, out var p4, out var cg, out var cs);
+                UnityRandomPort.WorldOffsets(seed, out var p0, out var p1, out var p2, out var p3, out var p4, out var riverSeed, out var streamSeed);
                 // Draw order: offset0..3, river seed, stream seed, offset4.
-                var actual = new System.Collections.Generic.List<int> { (int)p0, (int)p1, (int)p2, (int)p3, cg, cs, (int)p4 };
+                var actual = new System.Collections.Generic.List<int> { (int)p0, (int)p1, (int)p2, (int)p3, riverSeed, streamSeed, (int)p4 };
                 // Returns at the first mismatch, with the seed and draw index in detail. True
                 // requires all seven draws to match for all four seeds.
                 for (var i = 0; i < expected.Count; i++)

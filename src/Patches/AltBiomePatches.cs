@@ -199,15 +199,15 @@ namespace ConfigurableBiomeGeneration.Patches
                     + (altBiome.m_notNeighbor != default ? $", not next to {altBiome.m_notNeighbor}" : "") + $"; {pool.Count} {altBiome.m_biome} sectors: centre {pool.Min(s => s.DistanceFromCenter):0}..{pool.Max(s => s.DistanceFromCenter):0} m, "
                     + $"edge {pool.Min(s => s.EdgeCount)}..{pool.Max(s => s.EdgeCount)}, avg height {pool.Min(s => s.HeightAvg):0}..{pool.Max(s => s.HeightAvg):0}";
                 // Saved so the finally block can put every relaxed limit back.
-                int oldEdge = altBiome.m_minEdgeSize, oldMax = altBiome.m_maxEdgeSize;
-                float oldMin = altBiome.m_minAvgHeight, oldHeight = altBiome.m_maxAvgHeight, oldDist = altBiome.m_minDistanceFromCenter;
+                int oldMinEdge = altBiome.m_minEdgeSize, oldMaxEdge = altBiome.m_maxEdgeSize;
+                float oldMinHeight = altBiome.m_minAvgHeight, oldMaxHeight = altBiome.m_maxAvgHeight, oldMinDistance = altBiome.m_minDistanceFromCenter;
                 altBiome.m_minDistanceFromCenter = 0f;
-                altBiome.m_minEdgeSize = Math.Min(oldEdge, 10);
+                altBiome.m_minEdgeSize = Math.Min(oldMinEdge, 10);
                 altBiome.m_maxEdgeSize = int.MaxValue;
                 // Worked example: 100 becomes 50, 40 becomes 30, and 20 stays 20; the limit is
                 // never raised and never drops below 30 unless it already was. Neighbour rules are
                 // left as they are, so CanAddModifier can still reject sectors.
-                altBiome.m_minAvgHeight = Math.Min(oldMin, Math.Max(30f, oldMin * 0.5f));
+                altBiome.m_minAvgHeight = Math.Min(oldMinHeight, Math.Max(30f, oldMinHeight * 0.5f));
                 altBiome.m_maxAvgHeight = float.MaxValue;
                 int added = 0;
                 try
@@ -215,7 +215,7 @@ namespace ConfigurableBiomeGeneration.Patches
                     foreach (BiomeSector sector in pool)
                         if (altBiome.Sectors.Count < minSectors && !sector.AltBiomes.Contains(altBiome) && sector.CanAddModifier(altBiome)) { sector.AddModifier(altBiome); added++; }
                 }
-                finally { altBiome.m_minDistanceFromCenter = oldDist; altBiome.m_minEdgeSize = oldEdge; altBiome.m_maxEdgeSize = oldMax; altBiome.m_minAvgHeight = oldMin; altBiome.m_maxAvgHeight = oldHeight; }
+                finally { altBiome.m_minDistanceFromCenter = oldMinDistance; altBiome.m_minEdgeSize = oldMinEdge; altBiome.m_maxEdgeSize = oldMaxEdge; altBiome.m_minAvgHeight = oldMinHeight; altBiome.m_maxAvgHeight = oldMaxHeight; }
                 // The vanilla count is derived by subtracting what this pass added.
                 Log.Info($"Alt biome '{altBiome.m_name}': vanilla placed {altBiome.Sectors.Count - added}/{minSectors} ({reasons}); relaxed pass added {added}."
                     + (altBiome.Sectors.Count == 0 ? " Still none: its neighbour / incompatibility rules exclude every sector." : ""));

@@ -210,24 +210,24 @@ namespace ConfigurableBiomeGeneration.Patches
 
         private static void GenerateWorldMapPostfix(Minimap __instance)
         {
-            ConfigurableBiomeGeneration.Core.Shape a = ConfigurableBiomeGeneration.Game.ActiveWorld.Global;
-            string key = KeyPath(__instance);
+            ConfigurableBiomeGeneration.Core.Shape shape = ConfigurableBiomeGeneration.Game.ActiveWorld.Global;
+            string keyPath = KeyPath(__instance);
             string meta = MetaPath(__instance);
             // The key is written only when vanilla's metadata file exists after drawing, so it
             // always sits beside a saved texture.
-            if (a == null || key == null || string.IsNullOrEmpty(meta) || !File.Exists(meta))
+            if (shape == null || keyPath == null || string.IsNullOrEmpty(meta) || !File.Exists(meta))
             {
                 return;
             }
             // Built after drawing, so it records the pixel size the map was actually drawn with.
-            string cacheKey = CacheKey(__instance, a);
+            string cacheKey = CacheKey(__instance, shape);
             if (cacheKey == null)
             {
                 return;
             }
             try
             {
-                File.WriteAllText(key, cacheKey);
+                File.WriteAllText(keyPath, cacheKey);
                 Log.Info("Minimap: saved the drawn map's cache key; the next load of this world reuses the map.");
             }
             catch (Exception e)

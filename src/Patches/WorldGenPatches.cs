@@ -285,8 +285,8 @@ namespace ConfigurableBiomeGeneration.Patches
         {
             // With no preset shape the vanilla distance is kept. Only a preset with FlattenCentre
             // false gives 0, which removes the flat zone around the centre.
-            var actualMountainThreshold = ActiveWorld.TerrainShape;
-            if (actualMountainThreshold != null && !actualMountainThreshold.FlattenCentre) return 0f;
+            var shape = ActiveWorld.TerrainShape;
+            if (shape != null && !shape.FlattenCentre) return 0f;
             return MinMountainDistanceRef(wg);
         }
 
