@@ -739,7 +739,7 @@ namespace ConfigurableBiomeGeneration.Commands
                 // The last figure is the signed distance to the 30 m water line, so a terrain
                 // height of 12.5 m prints -17.5 m.
                 PreviewCommand.Print(string.Format("cbg_probe ({0:0}, {1:0}), {2:0} m from the centre: {3}, terrain {4:0.0} m ({5:+0.0;-0.0} m to the water line)",
-                    x, z, dist, biome, height, height >= 30f ? height - 30f : height - 30f));
+                    x, z, dist, biome, height, height - 30f));
                 // The base height is also printed times 200 as metres, so 0.150 shows as 30 m.
                 PreviewCommand.Print(string.Format("  base height {0:0.000} (vanilla {1:0.000}; x200 = {2:0} m), Ashlands {3}, Deep North {4}",
                     preset, vanilla, preset * 200f, WorldGenerator.IsAshlands(x, z), WorldGenerator.IsDeepnorth(x, z)));

@@ -15,7 +15,7 @@ namespace ConfigurableBiomeGeneration.Core
     /// Atan2(wx, wy) is the bearing from +y; multiplying by 20 gives twenty full wobbles around a
     /// circle, with output between −1 and 1.
     /// </summary>
-    public static float WorldAngle(float wx, float wy) => (float)Math.Sin((float)((float)Math.Atan2(wx, wy) * 20.0));
+    public static float WorldAngle(float wx, float wy) => (float)Math.Sin((float)Math.Atan2(wx, wy) * 20f);
 
     private static float Length(float x, float y) => (float)Math.Sqrt((double)x * x + (double)y * y);
 

@@ -41,9 +41,8 @@ public sealed class PreviewAnalysis
         float step = 2f * extent / n;
         var reached = new bool[n * n];
         var queue = new Queue<int>();
-        // This equals NavigableHeight (30 - BoatDraft). Seeds are the cells beyond L + 30 from the
-        // centre but more than 10 short of R, as long as they are low enough.
-        float navigable = 28f;
+        // Seeds are the cells beyond L + 30 from the centre but more than 10 short of R, as long as
+        // they are low enough.
         for (int j = 0; j < n; j++)
             for (int i = 0; i < n; i++)
             {
@@ -53,7 +52,7 @@ public sealed class PreviewAnalysis
                 float d = (float)Math.Sqrt(wx * wx + wz * wz), cd = shape.IsRound ? d : shape.CleanDistance(wx, wz);
                 if (cd <= shape.L + 30f || d >= shape.R - 10f) continue;
                 int o = j * n + i;
-                if (heights[o] > navigable) continue;
+                if (heights[o] > NavigableHeight) continue;
                 reached[o] = true;
                 queue.Enqueue(o);
             }
@@ -63,7 +62,7 @@ public sealed class PreviewAnalysis
         {
             if (x < 0 || y < 0 || x >= n || y >= n) return;
             var o = y * n + x;
-            if (reached[o] || heights[o] > navigable) return;
+            if (reached[o] || heights[o] > NavigableHeight) return;
             reached[o] = true;
             queue.Enqueue(o);
         }
@@ -95,8 +94,7 @@ public sealed class PreviewAnalysis
 
         float shellOuter = shape.RingOuter(0);
         float centre = shape.Preset.Rivers?.CentreLake ?? 0;
-        bool reachCentre = shape.Preset.Rivers?.ReachCentre == true;
-        bool centreApplies = reachCentre;
+        bool centreApplies = shape.Preset.Rivers?.ReachCentre == true;
         foreach (var r in w.Rivers)
         {
             if (!r.Main) { Tributaries++; continue; }

@@ -338,7 +338,6 @@ namespace ConfigurableBiomeGeneration.Core
             float[] ph = new float[N];
             float[] pd = new float[N];
             float[] pm = new float[N], pr = new float[N];
-            float band = L;
 
             for (int i = 0; i < N; i++)
             {
@@ -346,7 +345,7 @@ namespace ConfigurableBiomeGeneration.Core
                 {
                     // The square root of the uniform draw makes the points area-uniform over the
                     // disc rather than crowded towards the centre.
-                    double a = valleyRng.NextDouble() * Math.PI * 2d, r = Math.Sqrt(valleyRng.NextDouble()) * band;
+                    double a = valleyRng.NextDouble() * Math.PI * 2d, r = Math.Sqrt(valleyRng.NextDouble()) * L;
                     pointsX[i] = (float)(Math.Cos(a) * r); pointsZ[i] = (float)(Math.Sin(a) * r);
                 }
                 else
@@ -1091,7 +1090,7 @@ namespace ConfigurableBiomeGeneration.Core
         public int ScaleQuantity(int quantity)
         {
             if (quantity <= 0) return quantity;
-            int scaled = (int)Math.Round((double)(quantity * LocationFactor), MidpointRounding.AwayFromZero);
+            int scaled = (int)Math.Round(quantity * LocationFactor, MidpointRounding.AwayFromZero);
             return scaled >= 1 ? scaled : 1;
         }
 

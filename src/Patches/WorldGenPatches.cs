@@ -149,25 +149,24 @@ namespace ConfigurableBiomeGeneration.Patches
             // The rest of the world geography, in one listed place: biome heights, overland
             // rivers/streams, GetBiome's ring layout, and Initialize/Deitialize wrapping
             // all of this (plus the Worldhalla handoff).
-            var wgType = typeof(WorldGenerator);
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.GetBiomeHeight)),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.GetBiomeHeight)),
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(BiomeHeightPostfix))));
             // A prefix that returns false skips the vanilla body and hands back whatever it put
             // into __result.
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.PlaceRivers)),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.PlaceRivers)),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(PlaceRiversPrefix))));
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.PlaceStreams)),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.PlaceStreams)),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(PlaceStreamsPrefix))));
             // Only the four-argument overload is hooked; GetBiomePrefix mirrors those parameters.
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.GetBiome),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.GetBiome),
                     new[] { typeof(float), typeof(float), typeof(float), typeof(bool) }),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(GetBiomePrefix))));
             // Prefix and postfix bracket vanilla Initialize: the shape from the file is active
             // while Initialize runs, and the postfix can still replace it with a Worldhalla shape.
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.Initialize)),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.Initialize)),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(InitializePrefix))),
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(InitializePostfix))));
-            harmony.Patch(AccessTools.Method(wgType, nameof(WorldGenerator.Deitialize)),
+            harmony.Patch(AccessTools.Method(wg, nameof(WorldGenerator.Deitialize)),
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(WorldGenPatches), nameof(DeinitializePostfix))));
 
             // Report is complete at this point, because every transpiler has already run during
@@ -394,7 +393,7 @@ namespace ConfigurableBiomeGeneration.Patches
             int ponds = w == null ? 0 : w.Ponds.Count(p => !p.CentreLake);
             return $"Preset '{shape.Preset.Name}' prepared for seed {shape.Seed}: mountain threshold {shape.MountainThreshold:0.###} " +
                 $"(target {shape.MountainCoverage:P0} of the land, sample {shape.MountainCoverageReached:P1}); " +
-                $"biome offsets: {(shape.CalibratedOffsets.Length == 0 ? "fixed" : shape.CalibratedOffsets.ToString())}; " +
+                $"biome offsets: {(shape.CalibratedOffsets.Length == 0 ? "fixed" : shape.CalibratedOffsets)}; " +
                 $"rivers {mains} main + {tribs} tributaries, " +
                 $"{ponds} ponds{(w != null && w.Ponds.Any(p => p.CentreLake) ? " + centre lake" : "")}; " +
                 $"vanilla streams {(shape.VanillaStreams ? "on" : "off")}, vanilla rivers off";
@@ -593,10 +592,9 @@ namespace ConfigurableBiomeGeneration.Patches
             Log.Guard("Worldhalla world", () =>
             {
                 // Worldhalla handoff: a world of this generator takes the Worldhalla settings.
-                WorldGenerator host = null;
                 // True when a Worldhalla shape for this generator was loaded for this world,
                 // together with its host generator.
-                if (WorldhallaLink.TakeLoaded(out var worldhallaShape, out host))
+                if (WorldhallaLink.TakeLoaded(out var worldhallaShape, out var host))
                 {
                     if (ActiveWorld.Global != null)
                         Log.Warning($"World '{world?.m_name}' also has a .cbg.yaml; it is a Worldhalla world of this generator, so the Worldhalla settings win and the file is ignored.");
