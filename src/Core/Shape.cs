@@ -121,8 +121,7 @@ namespace ConfigurableBiomeGeneration.Core
         public bool VanillaStreams { get; }
 
         /// <summary>
-        /// Used as the depth of the clearance blend, as the wavelength of the sea-floor noise, and
-        /// in the pole gap that `Describe` reports.
+        /// The depth of the clearance blend.
         /// </summary>
         private const float ClearanceDepth = 400f;
 
@@ -163,7 +162,7 @@ namespace ConfigurableBiomeGeneration.Core
             EdgeGap = IsRound ? 0f : landShape.EdgeGap;
             Coast = preset.CoastWidth;
             Floor = preset.LandFloor;
-            SeaBase = (30f - preset.SeaDepth) / MountainBlend;
+            SeaBase = (30f - preset.SeaDepth) / 200f;
             Amplitude = preset.BorderNoise?.Amplitude ?? 0f;
             Wavelength = Math.Max(50f, preset.BorderNoise?.Wavelength ?? 600f);
 
@@ -1021,7 +1020,7 @@ namespace ConfigurableBiomeGeneration.Core
             // The sea floor wobbles by 0.025 times the noise around SeaBase and is capped at
             // 0.015. Taking the minimum with h means the sea can lower the terrain but never raise
             // it.
-            float sea = SeaBase + 0.025f * _sea.Sample(x / ClearanceDepth, z / ClearanceDepth);
+            float sea = SeaBase + 0.025f * _sea.Sample(x / 400f, z / 400f);
             if (sea > 0.015f) sea = 0.015f;
             return h < sea ? h : sea;
         }
@@ -1143,7 +1142,7 @@ namespace ConfigurableBiomeGeneration.Core
                 sb.Append(FormattableString.Invariant($"{_ringBiome[i]} {RingInner(i):0}-{_ringOuter[i]:0}{(_ringMountains[i] ? " (+Mountain)" : "")}"));
             }
             sb.Append(FormattableString.Invariant($"; mountains above {MountainMin:0.###}; centre flattening {(FlattenCentre ? "on" : "off")}; "));
-            sb.Append(FormattableString.Invariant($"poles x{PoleScale:0.####} (circle r {12000f * PoleScale:0} m, offset {4000f * PoleScale:0} m, gap {ClearanceDepth * PoleScale:0} m); "));
+            sb.Append(FormattableString.Invariant($"poles x{PoleScale:0.####} (circle r {12000f * PoleScale:0} m, offset {4000f * PoleScale:0} m, gap {400f * PoleScale:0} m); "));
             sb.Append(FormattableString.Invariant($"locations x{LocationFactor:0.####}, distances {(InvertLocations ? "mirrored" : "scaled")}"));
             return sb.ToString();
         }

@@ -164,9 +164,9 @@ namespace ConfigurableBiomeGeneration.Core
                 // beyond it, so rivers meet the lake head-on.
                 float locked = rs.ReachCentre ? SmoothStep((d - rs.CentreLake * 0.5f) / 350f) : 1f;
                 float wander = wobble * noise.Sample(d / 380f, index * 7.31f) * locked;
-                // The wander is a length along the arc; dividing by max(d, MaxBank) turns it into
-                // an angle without blowing up near the centre.
-                double a = angle + (d > 1 ? wander / Math.Max(d, MaxBank) : 0);
+                // The wander is a length along the arc; dividing by max(d, 200) turns it into an
+                // angle without blowing up near the centre.
+                double a = angle + (d > 1 ? wander / Math.Max(d, 200f) : 0);
                 float x, z;
                 shape.PointAt(a, d, out x, out z);
                 // Off a round map a point is pulled back inside the land.
@@ -298,10 +298,10 @@ namespace ConfigurableBiomeGeneration.Core
                 if (land + r > landEdge - 40f || land - r < innerEdge + 40f || isMountain(x, z) || NearMountain(x, z, r + 120f, isMountain)) continue;
                 // A pond set away from any river keeps clear of it.
                 if (!riverSide && NearestRiverEdge(x, z, out _) < r + _bank + 20f) continue;
-                // Ponds keep a gap between each other.
+                // Ponds keep a 30 m gap between each other.
                 bool tooClose = false;
                 foreach (var other in Ponds)
-                    if (Len(other.X - x, other.Z - z) < other.Radius + r + WaterLine) { tooClose = true; break; }
+                    if (Len(other.X - x, other.Z - z) < other.Radius + r + 30f) { tooClose = true; break; }
                 if (tooClose) continue;
                 Ponds.Add(new Pond { X = x, Z = z, Radius = r, Depth = ps.Depth, OnRiver = riverSide });
                 made++;
