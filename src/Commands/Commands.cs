@@ -94,7 +94,7 @@ namespace ConfigurableBiomeGeneration.Commands
             if (Console.instance != null) Console.instance.Print(line);
         }
 
-        /// <summary>Thread-safe progress line; printed from the Unity thread (cbg_status / the next command).</summary>
+        /// <summary>Thread-safe progress line; Flush prints it on the Unity thread.</summary>
         internal static void Post(string line)
         {
             lock (Pending) Pending.Enqueue(line);

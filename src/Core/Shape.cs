@@ -240,7 +240,7 @@ namespace ConfigurableBiomeGeneration.Core
         }
 
         /// <summary>
-        /// Returns the position of the highest set bit, capped at 9: Swamp-style flag 32 gives 5.
+        /// Returns the position of the highest set bit, capped at 9: AshLands' flag 32 gives 5.
         /// Both 0 and 1 give 0.
         /// </summary>
         private static int BitIndex(BiomeId b)

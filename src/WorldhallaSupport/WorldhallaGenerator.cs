@@ -73,7 +73,7 @@ namespace ConfigurableBiomeGeneration.WorldhallaSupport
             // EnsurePrepared runs inside the ActiveWorld scope, so code that reads the active
             // world during preparation sees this shape. Disposing the token ends that scope before
             // Generate returns.
-            using (var token = ActiveWorld.Use(shape))
+            using (ActiveWorld.Use(shape))
                 WorldGenPatches.EnsurePrepared(engine, shape);
             // Cancellation is checked before the work and again after preparation; a cancel during
             // preparation is only noticed here.
